@@ -52,7 +52,7 @@ namespace Install
             string srcPluginsPath = Path.Combine(InstallInfo.Target.InstallPath, "webroot", "Plugins");
             string srcTempPluginsPath = Path.Combine(srcPluginsPath, "temp");
 
-            var preAppFile = Path.Combine(InstallInfo.Target.InstallPath, "webroot", "PrecompiledApp.config").ToLower();
+            var preAppFile = Path.Combine(InstallInfo.Target.InstallPath, "webroot", "PrecompiledApp.config");
 
             if (InstallInfo.isUpgrade)
             {
@@ -142,7 +142,7 @@ namespace Install
                     if (string.IsNullOrWhiteSpace(theEntry.Name)) { continue; }
                     if (!IsUnderFolder(InstallInfo.Target.InstallPath, theEntry.Name)) { continue; }
 
-                    newFileName = Path.Combine(InstallInfo.Target.InstallPath, theEntry.Name).Replace('/', '\\').ToLower();
+                    newFileName = Path.Combine(InstallInfo.Target.InstallPath, theEntry.Name).Replace('/', Path.DirectorySeparatorChar);
                     newFilePath = Path.Combine(InstallInfo.Target.InstallPath, Path.GetDirectoryName(theEntry.Name));
 
                     #region 判断目录是否存在，并设置everyone拥有全部访问权限
@@ -150,9 +150,12 @@ namespace Install
                     if (!string.IsNullOrWhiteSpace(newFilePath) && !Directory.Exists(newFilePath))
                     {
                         DirectoryInfo dir = Directory.CreateDirectory(newFilePath);
-                        DirectorySecurity dirctorySecurity = dir.GetAccessControl();
-                        dirctorySecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
-                        dir.SetAccessControl(dirctorySecurity);
+                        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                        {
+                            DirectorySecurity dirctorySecurity = dir.GetAccessControl();
+                            dirctorySecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+                            dir.SetAccessControl(dirctorySecurity);
+                        }
                     }
 
                     #endregion
@@ -161,7 +164,7 @@ namespace Install
                     {
                         thisWork.ReportProgress(40 + Convert.ToInt32(20 * (index / zipCount)), theEntry.Name); // 显示进度
 
-                        if (InstallInfo.isUpgrade && (newFileName == dbBakFile || newFileName == setupConfig))
+                        if (InstallInfo.isUpgrade && (string.Equals(newFileName, dbBakFile, StringComparison.OrdinalIgnoreCase) || string.Equals(newFileName, setupConfig, StringComparison.OrdinalIgnoreCase)))
                         {//升级不覆盖存在的数据库及基本配置文件
                             continue;
                         }
@@ -378,7 +381,7 @@ namespace Install
             {
                 basePath += Path.DirectorySeparatorChar;
             }
-            string fullPath = Path.GetFullPath(Path.Combine(basePath, entryName.Replace('/', '\\')));
+            string fullPath = Path.GetFullPath(Path.Combine(basePath, entryName.Replace('/', Path.DirectorySeparatorChar)));
             return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
 
