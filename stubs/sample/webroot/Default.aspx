@@ -1,0 +1,1 @@
+<%@ Page Language="C#" %><html><body>CRM</body></html>
