@@ -145,7 +145,7 @@ namespace Install
                     newFileName = Path.Combine(InstallInfo.Target.InstallPath, theEntry.Name).Replace('/', Path.DirectorySeparatorChar);
                     newFilePath = Path.Combine(InstallInfo.Target.InstallPath, Path.GetDirectoryName(theEntry.Name));
 
-                    #region 判断目录是否存在，并设置everyone拥有全部访问权限
+                    #region 判断目录是否存在，并设置IIS_IUSRS（Web服务器的工作进程）拥有修改权限
 
                     if (!string.IsNullOrWhiteSpace(newFilePath) && !Directory.Exists(newFilePath))
                     {
@@ -153,7 +153,7 @@ namespace Install
                         if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                         {
                             DirectorySecurity dirctorySecurity = dir.GetAccessControl();
-                            dirctorySecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+                            dirctorySecurity.AddAccessRule(new FileSystemAccessRule("IIS_IUSRS", FileSystemRights.Modify, AccessControlType.Allow));
                             dir.SetAccessControl(dirctorySecurity);
                         }
                     }
@@ -286,9 +286,10 @@ namespace Install
                 helper.Connect();
 
                 int nameIndex = 1;
+                string baseDatabaseName = InstallInfo.DbConnection.DatabaseName;
                 while (helper.CheckDatabaseExists(InstallInfo.DbConnection.DatabaseName))
                 {
-                    InstallInfo.DbConnection.DatabaseName = InstallInfo.DbConnection.DatabaseName + nameIndex;
+                    InstallInfo.DbConnection.DatabaseName = baseDatabaseName + nameIndex;
                     nameIndex++;
                 }
                 #endregion
@@ -581,7 +582,7 @@ namespace Install
                 }
                 b_work.ReportProgress(20);
 
-                if (!InstallInfo.isUpgrade || (InstallInfo.App.NeedLevelUpDog && !string.IsNullOrWhiteSpace(InstallInfo.DriveFile)))
+                if ((!InstallInfo.isUpgrade || InstallInfo.App.NeedLevelUpDog) && !string.IsNullOrWhiteSpace(InstallInfo.DriveFile))
                 {
                     //修改驱动程序
                     ProcessUtility.WaitRun(InstallInfo.DriveFile, string.Empty);

@@ -37,7 +37,7 @@ namespace Install.Tests
             settings["InstallPath"] = Path.Combine(root, folder);
             settings["DbName"] = dbName;
             Program.LoadInstallInfo(settings);
-            InstallInfo.PackZipFile = null;
+            InstallInfo.PackZipFile = InstallInfo.DriveFile = null;
         }
 
         private string Installed(params string[] parts)
@@ -159,6 +159,7 @@ namespace Install.Tests
             string dbName = InstallInfo.DbConnection.DatabaseName;
             RunInstaller();
             Configure("second", dbName);
+            InstallInfo.App.DriveUrl = "";
 
             RunInstaller();
 

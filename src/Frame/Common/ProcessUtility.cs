@@ -29,13 +29,9 @@ namespace GraspCRM.Frame.Common
             }
         }
 
-        // 运行程序并等待它结束；没有给出程序或程序无法启动时直接返回
+        // 运行程序并等待它结束；程序无法启动时直接返回
         public static void WaitRun(string fileName, string arguments)
         {
-            if (string.IsNullOrWhiteSpace(fileName))
-            {
-                return;
-            }
             try
             {
                 using (Process process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false }))
