@@ -21,7 +21,7 @@ namespace Install
             this.progress = new System.Windows.Forms.ProgressBar();
             this.b_work = new System.ComponentModel.BackgroundWorker();
             this.uiControl1 = new UIControl();
-            this.btn_replty = new System.Windows.Forms.Button();
+            this.btn_retry = new System.Windows.Forms.Button();
             this.label1 = new System.Windows.Forms.Label();
             this.down_progress = new System.Windows.Forms.ProgressBar();
             this.down_tip = new System.Windows.Forms.Label();
@@ -77,16 +77,16 @@ namespace Install
             this.uiControl1.Size = new System.Drawing.Size(541, 368);
             this.uiControl1.TabIndex = 6;
             // 
-            // btn_replty
+            // btn_retry
             // 
-            this.btn_replty.Enabled = false;
-            this.btn_replty.Location = new System.Drawing.Point(357, 345);
-            this.btn_replty.Name = "btn_replty";
-            this.btn_replty.Size = new System.Drawing.Size(87, 23);
-            this.btn_replty.TabIndex = 0;
-            this.btn_replty.Text = "重试(&R)";
-            this.btn_replty.UseVisualStyleBackColor = false;
-            this.btn_replty.Click += new System.EventHandler(this.btn_replty_Click);
+            this.btn_retry.Enabled = false;
+            this.btn_retry.Location = new System.Drawing.Point(357, 345);
+            this.btn_retry.Name = "btn_retry";
+            this.btn_retry.Size = new System.Drawing.Size(87, 23);
+            this.btn_retry.TabIndex = 0;
+            this.btn_retry.Text = "重试(&R)";
+            this.btn_retry.UseVisualStyleBackColor = false;
+            this.btn_retry.Click += new System.EventHandler(this.btn_retry_Click);
             // 
             // label1
             // 
@@ -147,14 +147,14 @@ namespace Install
             this.Controls.Add(this.lb_tip);
             this.Controls.Add(this.down_progress);
             this.Controls.Add(this.progress);
-            this.Controls.Add(this.btn_replty);
+            this.Controls.Add(this.btn_retry);
             this.Controls.Add(this.btn_cancel);
             this.Controls.Add(this.uiControl1);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "Form_ExecuteInstall";
             this.Text = "CRM安装程序-正在安装";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.Form_ExecuteInstall_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
@@ -164,7 +164,7 @@ namespace Install
         private System.Windows.Forms.ProgressBar progress;
         private System.ComponentModel.BackgroundWorker b_work;
         private UIControl uiControl1;
-        private System.Windows.Forms.Button btn_replty;
+        private System.Windows.Forms.Button btn_retry;
         private System.Windows.Forms.Label label1;
         private System.Windows.Forms.ProgressBar down_progress;
         private System.Windows.Forms.Label down_tip;

@@ -463,7 +463,7 @@ namespace Install
             {
                 lb_tip.Text = "安装出错";
                 this.btn_cancel.Enabled = true;
-                this.btn_replty.Enabled = true;
+                this.btn_retry.Enabled = true;
                 InstallMsgBox.Error(e.Error.Message);
             }
         }
@@ -605,15 +605,15 @@ namespace Install
             {
                 down_tip.Text = string.Format("{0}%,下载出错", down_progress.Value);
                 this.btn_cancel.Enabled = true;
-                this.btn_replty.Enabled = true;
+                this.btn_retry.Enabled = true;
                 InstallMsgBox.Error(e.Error.Message);
             }
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void Form_ExecuteInstall_Load(object sender, EventArgs e)
         {
             this.btn_cancel.Enabled = false;
-            this.btn_replty.Enabled = false;
+            this.btn_retry.Enabled = false;
 
             this.downwork.RunWorkerAsync();
         }
@@ -623,10 +623,10 @@ namespace Install
             this.Close();
         }
 
-        private void btn_replty_Click(object sender, EventArgs e)
+        private void btn_retry_Click(object sender, EventArgs e)
         {
             this.btn_cancel.Enabled = false;
-            this.btn_replty.Enabled = false;
+            this.btn_retry.Enabled = false;
 
             if (string.IsNullOrWhiteSpace(InstallInfo.PackZipFile))
             {

@@ -87,7 +87,7 @@ namespace Install.Tests
             bool clicked = false;
             return form =>
             {
-                if (!clicked && form.Controls[tipName].Text.Contains(tip) && form.Controls["btn_replty"].Enabled && form.Controls["btn_cancel"].Enabled)
+                if (!clicked && form.Controls[tipName].Text.Contains(tip) && form.Controls["btn_retry"].Enabled && form.Controls["btn_cancel"].Enabled)
                 {
                     clicked = true;
                     before();
@@ -211,7 +211,7 @@ namespace Install.Tests
             string packageUrl = InstallInfo.App.PackageUrl;
             InstallInfo.App.PackageUrl = "crm/ect/missing.zip";
 
-            Assert.NotNull(RunInstaller(OnError("down_tip", "下载出错", "btn_replty", () => InstallInfo.App.PackageUrl = packageUrl)));
+            Assert.NotNull(RunInstaller(OnError("down_tip", "下载出错", "btn_retry", () => InstallInfo.App.PackageUrl = packageUrl)));
             Assert.Equal(new[] { "错误" }, messageBoxes);
         }
 
@@ -222,7 +222,7 @@ namespace Install.Tests
             InstallInfo.DbConnection.Server = "127.0.0.1,1";
             string packZipFile = null;
 
-            Assert.NotNull(RunInstaller(OnError("lb_tip", "安装出错", "btn_replty", () =>
+            Assert.NotNull(RunInstaller(OnError("lb_tip", "安装出错", "btn_retry", () =>
             {
                 packZipFile = InstallInfo.PackZipFile;
                 InstallInfo.DbConnection.Server = server;
