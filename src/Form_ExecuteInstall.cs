@@ -152,9 +152,9 @@ namespace Install
                         DirectoryInfo dir = Directory.CreateDirectory(newFilePath);
                         if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                         {
-                            DirectorySecurity dirctorySecurity = dir.GetAccessControl();
-                            dirctorySecurity.AddAccessRule(new FileSystemAccessRule("IIS_IUSRS", FileSystemRights.Modify, AccessControlType.Allow));
-                            dir.SetAccessControl(dirctorySecurity);
+                            DirectorySecurity directorySecurity = dir.GetAccessControl();
+                            directorySecurity.AddAccessRule(new FileSystemAccessRule("IIS_IUSRS", FileSystemRights.Modify, AccessControlType.Allow));
+                            dir.SetAccessControl(directorySecurity);
                         }
                     }
 
@@ -300,7 +300,7 @@ namespace Install
                     string dbFile = Path.Combine(InstallInfo.Target.InstallPath, "DataBase", "grasp_crm.bak");
                     if (File.Exists(dbFile))
                     {
-                        ReductionDataBase(dbFile);
+                        RestoreDataBase(dbFile);
                     }
                 }
                 catch (Exception)
@@ -396,7 +396,7 @@ namespace Install
             return value == null ? null : value.Replace("]", "]]");
         }
 
-        private void ReductionDataBase(string dbFile)
+        private void RestoreDataBase(string dbFile)
         {
             string restoreString = "";
             try
@@ -507,16 +507,16 @@ namespace Install
         private void downwork_DoWork(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker work = (BackgroundWorker)sender;
-            string num = "86";
-            if (Environment.Is64BitOperatingSystem == true)
+            string bits = "86";
+            if (Environment.Is64BitOperatingSystem)
             {
-                num = "64";
+                bits = "64";
             }
             //下载SQL 2008R2 Function Pack
             string xmlDownUrl = "dbserver/SQL2008R2FunctionPack/msxml6_x86.msi";
-            string sqlncliDownUrl = string.Format("dbserver/SQL2008R2FunctionPack/x{0}/sqlncli_x{0}.msi", num);
-            string sqlSysClrTypesDownUrl = string.Format("dbserver/SQL2008R2FunctionPack/x{0}/SQLSysClrTypes_x{0}.msi", num);
-            string sqlSMODownUrl = string.Format("dbserver/SQL2008R2FunctionPack/x{0}/SharedManagementObjects_x{0}.msi", num);
+            string sqlncliDownUrl = string.Format("dbserver/SQL2008R2FunctionPack/x{0}/sqlncli_x{0}.msi", bits);
+            string sqlSysClrTypesDownUrl = string.Format("dbserver/SQL2008R2FunctionPack/x{0}/SQLSysClrTypes_x{0}.msi", bits);
+            string sqlSMODownUrl = string.Format("dbserver/SQL2008R2FunctionPack/x{0}/SharedManagementObjects_x{0}.msi", bits);
 
             if (!SQL2008R2FuncUtility.SMOInstalled())
             {
