@@ -27,7 +27,6 @@ namespace Install
         private void b_work_DoWork(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker thisWork = (BackgroundWorker)sender;
-            string[] appInfo = (string[])e.Argument;
 
             if (!File.Exists(InstallInfo.PackZipFile))
             {
@@ -42,7 +41,7 @@ namespace Install
 
             thisWork.ReportProgress(40); // 显示进度
             ZipFile zf = new ZipFile(InstallInfo.PackZipFile);
-            float zipCount = (float)zf.Count;
+            float zipCount = zf.Count;
             zf.Close();
 
             string dbBakFile = Path.Combine(InstallInfo.Target.InstallPath, "DataBase", "grasp_crm.bak").ToLower();
@@ -520,22 +519,22 @@ namespace Install
 
             if (!SQL2008R2FuncUtility.SMOInstalled())
             {
-                var xmlFile = PackDownloader.DownloadAppPack(xmlDownUrl, (totallen, downlen) =>
+                PackDownloader.DownloadAppPack(xmlDownUrl, (totallen, downlen) =>
                 {
                     work.ReportProgress(Convert.ToInt32(downlen * 20 / totallen));
                 });
 
-                var sqlncliFile = PackDownloader.DownloadAppPack(sqlncliDownUrl, (totallen, downlen) =>
+                PackDownloader.DownloadAppPack(sqlncliDownUrl, (totallen, downlen) =>
                 {
                     work.ReportProgress(20 + Convert.ToInt32(downlen * 20 / totallen));
                 });
 
-                var sqlSysClrTypesFile = PackDownloader.DownloadAppPack(sqlSysClrTypesDownUrl, (totallen, downlen) =>
+                PackDownloader.DownloadAppPack(sqlSysClrTypesDownUrl, (totallen, downlen) =>
                 {
                     work.ReportProgress(40 + Convert.ToInt32(downlen * 20 / totallen));
                 });
 
-                var sqlSMOFile = PackDownloader.DownloadAppPack(sqlSMODownUrl, (totallen, downlen) =>
+                PackDownloader.DownloadAppPack(sqlSMODownUrl, (totallen, downlen) =>
                 {
                     work.ReportProgress(60 + Convert.ToInt32(downlen * 10 / totallen));
                 });
